@@ -101,7 +101,7 @@ namespace BrineVex
 
             onlineUpdateTimer = new DispatcherTimer();
             onlineUpdateTimer.Interval = TimeSpan.FromMinutes(1);
-            onlineUpdateTimer.Tick += async (s, e) => await FetchServerData();
+            onlineUpdateTimer.Tick += async (s, e) => { try { await FetchServerData(); } catch (Exception) { } };
             onlineUpdateTimer.Start();
 
             gameProcessMonitorTimer = new DispatcherTimer();
@@ -154,21 +154,30 @@ namespace BrineVex
                 return;
             }
 
-            if (TextBlock_StartGame.Text == "CHECK")
+            try
             {
-                var (needsUpdate, downloadFiles) = await CheckForUpdates();
-                filesToDownload = downloadFiles;
-                TextBlock_StartGame.Text = needsUpdate ? "UPDATE" : "LAUNCH";
-                Button_StartGame.IsEnabled = true;
-                return;
-            }
+                if (TextBlock_StartGame.Text == "CHECK")
+                {
+                    var (needsUpdate, downloadFiles) = await CheckForUpdates();
+                    filesToDownload = downloadFiles;
+                    TextBlock_StartGame.Text = needsUpdate ? "UPDATE" : "LAUNCH";
+                    Button_StartGame.IsEnabled = true;
+                    return;
+                }
 
-            if (TextBlock_StartGame.Text == "UPDATE")
+                if (TextBlock_StartGame.Text == "UPDATE")
+                {
+                    await DownloadAndInstallUpdate(filesToDownload);
+                    TextBlock_StartGame.Text = "LAUNCH";
+                    Button_StartGame.IsEnabled = true;
+                    return;
+                }
+            }
+            catch (Exception ex)
             {
-                await DownloadAndInstallUpdate(filesToDownload);
-                TextBlock_StartGame.Text = "LAUNCH";
-                Button_StartGame.IsEnabled = true;
-                return;
+                MessageBox.Show($"Ошибка при обновлении: {ex.Message}", "CALYPSO MOD");
+                if (TextBlock_StartGame.Text == "CHECKING")
+                    TextBlock_StartGame.Text = "CHECK";
             }
 
             if (TextBlock_StartGame.Text == "LAUNCH")
@@ -214,7 +223,7 @@ namespace BrineVex
                     {
                         if (!entry.IsDirectory)
                         {
-                            string destinationPath = System.IO.Path.Combine(extractPath, entry.Key);
+                            string destinationPath = PathInFolder(extractPath, entry.Key);
                             string destinationDirectory = System.IO.Path.GetDirectoryName(destinationPath);
 
                             if (!string.IsNullOrEmpty(destinationDirectory) && !Directory.Exists(destinationDirectory))
@@ -241,7 +250,17 @@ namespace BrineVex
             catch (Exception ex)
             {
                 MessageBox.Show($"Ошибка при распаковке архива: {ex.Message}", "CALYPSO MOD");
+                throw;
             }
+        }
+
+        private static string PathInFolder(string folder, string path)
+        {
+            string root = System.IO.Path.GetFullPath(System.IO.Path.Combine(Environment.CurrentDirectory, folder)).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+            string fullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, path));
+            if (!fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException($"Путь выходит за пределы папки: {path}");
+            return fullPath;
         }
 
         private string GetVersionFilePath()
@@ -370,6 +389,7 @@ namespace BrineVex
             string jsonResponse = await client.GetStringAsync(UPDATE_URL);
             var versionInfo = JsonConvert.DeserializeObject<VersionInfo>(jsonResponse);
             var localVersions = ReadLocalVersions();
+            filesToDownload.ForEach(fileInfo => PathInFolder(Environment.CurrentDirectory, fileInfo.path));
 
             if (localVersions.GameVersion != versionInfo.version && !string.IsNullOrEmpty(localVersions.GameVersion))
             {
@@ -444,9 +464,9 @@ namespace BrineVex
             if (currentVersionInfo?.servers?.ContainsKey("main") == true)
             {
                 var response = await client.GetAsync(currentVersionInfo.servers["main"]);
-                
+                response.EnsureSuccessStatusCode();
                 string jsonResponse = await response.Content.ReadAsStringAsync();
-                var serverInfo = JsonConvert.DeserializeObject<ApiResponse>(jsonResponse).response;
+                var serverInfo = JsonConvert.DeserializeObject<ApiResponse>(jsonResponse)?.response ?? throw new InvalidDataException("В ответе сервера нет поля response");
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -457,9 +477,9 @@ namespace BrineVex
             if (currentVersionInfo?.servers?.ContainsKey("combat") == true)
             {
                 var response = await client.GetAsync(currentVersionInfo.servers["combat"]);
-                
+                response.EnsureSuccessStatusCode();
                 string jsonResponse = await response.Content.ReadAsStringAsync();
-                var serverInfo = JsonConvert.DeserializeObject<ApiResponse>(jsonResponse).response;
+                var serverInfo = JsonConvert.DeserializeObject<ApiResponse>(jsonResponse)?.response ?? throw new InvalidDataException("В ответе сервера нет поля response");
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
