@@ -15,7 +15,7 @@ namespace BrineVex.Tests
             Directory.CreateDirectory(folder);
             string markPath = Path.Combine(folder, "started");
             string newLauncherPath = Path.Combine(folder, "QuadaLixNew.exe");
-            string launcherPath = Path.Combine(folder, "BrireLix.exe");
+            string launcherPath = Path.Combine(folder, "BrineVex.exe");
             string newLauncher = $"#!/bin/sh\necho started > '{markPath}'\n";
             File.WriteAllText(newLauncherPath, newLauncher);
             File.WriteAllText(launcherPath, "#!/bin/sh\nexit 1\n");
