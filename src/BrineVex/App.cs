@@ -336,7 +336,7 @@ namespace BrineVex
 
             if (versionInfo.launcher != null && versionInfo.launcher.version != localVersions.LauncherVersion)
             {
-                string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "QuadaLixNew.exe");
+                string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "BrineVexNew.exe");
 
                 await DownloadFileAsync(versionInfo.launcher.url, tempPath);
                 UpdateLocalVersions(launcherVersion: versionInfo.launcher.version);

@@ -14,7 +14,7 @@ namespace BrineVex.Tests
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             string markPath = Path.Combine(folder, "started");
-            string newLauncherPath = Path.Combine(folder, "QuadaLixNew.exe");
+            string newLauncherPath = Path.Combine(folder, "BrineVexNew.exe");
             string launcherPath = Path.Combine(folder, "BrineVex.exe");
             string newLauncher = $"#!/bin/sh\necho started > '{markPath}'\n";
             File.WriteAllText(newLauncherPath, newLauncher);
