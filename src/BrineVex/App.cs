@@ -463,10 +463,7 @@ namespace BrineVex
 
             if (currentVersionInfo?.servers?.ContainsKey("main") == true)
             {
-                var response = await client.GetAsync(currentVersionInfo.servers["main"]);
-                response.EnsureSuccessStatusCode();
-                string jsonResponse = await response.Content.ReadAsStringAsync();
-                var serverInfo = JsonConvert.DeserializeObject<ApiResponse>(jsonResponse)?.response ?? throw new InvalidDataException("В ответе сервера нет поля response");
+                var serverInfo = await GetServerInfo(currentVersionInfo.servers["main"]);
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -476,16 +473,21 @@ namespace BrineVex
 
             if (currentVersionInfo?.servers?.ContainsKey("combat") == true)
             {
-                var response = await client.GetAsync(currentVersionInfo.servers["combat"]);
-                response.EnsureSuccessStatusCode();
-                string jsonResponse = await response.Content.ReadAsStringAsync();
-                var serverInfo = JsonConvert.DeserializeObject<ApiResponse>(jsonResponse)?.response ?? throw new InvalidDataException("В ответе сервера нет поля response");
+                var serverInfo = await GetServerInfo(currentVersionInfo.servers["combat"]);
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     CombatServerOnline.Text = $"{serverInfo.numplayers} / {serverInfo.maxplayers}";
                 });
             }
+        }
+
+        private static async Task<ServerInfo> GetServerInfo(string url)
+        {
+            var response = await client.GetAsync(url);
+            response.EnsureSuccessStatusCode();
+            string jsonResponse = await response.Content.ReadAsStringAsync();
+            return JsonConvert.DeserializeObject<ApiResponse>(jsonResponse)?.response ?? throw new InvalidDataException("В ответе сервера нет поля response");
         }
 
         protected override void OnStateChanged(EventArgs e)
